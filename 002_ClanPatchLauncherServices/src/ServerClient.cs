@@ -89,8 +89,9 @@ public sealed class ServerClient
     /// <summary>GET потоком на диск: патч/установщик — десятки мегабайт.</summary>
     public async Task<bool> DownloadAsync(string url, string destFile, TimeSpan timeout, CancellationToken ct = default)
     {
-        // A relative URL resolves against the currently preferred base.
-        Uri target = Uri.TryCreate(url, UriKind.Absolute, out var abs) ? abs : new Uri(CurrentBase + "/" + url.TrimStart('/'));
+        // A relative URL resolves against the currently preferred base; on Unix a rooted path such
+        // as "/api/x" parses as an absolute file URI, so file URIs count as relative too.
+        Uri target = Uri.TryCreate(url, UriKind.Absolute, out var abs) && !abs.IsFile ? abs : new Uri(CurrentBase + "/" + url.TrimStart('/'));
 
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         cts.CancelAfter(timeout);
