@@ -26,7 +26,7 @@ public static class AppPaths
     public static async Task WriteAtomicAsync(string path, byte[] data)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        var tmp = path + ".cptmp";
         await File.WriteAllBytesAsync(tmp, data).ConfigureAwait(false);
         File.Move(tmp, path, overwrite: true);
     }
