@@ -39,19 +39,20 @@ public static class GameLocator
 
     public static string? FromRunningProcess()
     {
+        string? found = null;
         foreach (var p in Process.GetProcessesByName("l2"))
         {
             try
             {
                 // MainModule can throw for a process owned by another user or one that has already
                 // exited; such a process is skipped, and every process object is disposed either
-                // way.
-                if (RootFromExe(p.MainModule?.FileName) is { } r) return r;
+                // way, also those after the first root found.
+                found ??= RootFromExe(p.MainModule?.FileName);
             }
             catch { /* access denied / exited */ }
             finally { p.Dispose(); }
         }
-        return null;
+        return found;
     }
 
     public static string? FromCommonPaths(IEnumerable<string>? roots = null)

@@ -106,6 +106,7 @@ public sealed class ServerClient
             await src.CopyToAsync(dst, cts.Token).ConfigureAwait(false);
             return true;
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or IOException) { return false; }
     }
 }
