@@ -48,11 +48,11 @@ public sealed class FloatingPanelWindow : Window
 
         _toggle.Click += async (_, _) =>
         {
-            try { await optimize.SetAsync(_toggle.IsChecked == true); }
+            try { await _optimize.SetAsync(_toggle.IsChecked == true); }
             catch (Exception ex) { reportError("panel.optimize", ex); }
             Sync();
         };
-        optimize.Changed += () => Dispatcher.InvokeAsync(Sync);
+        _optimize.Changed += () => Dispatcher.InvokeAsync(Sync);
     }
 
     public bool IsOpen => _open && IsVisible;

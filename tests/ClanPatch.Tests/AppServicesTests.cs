@@ -14,9 +14,7 @@ public class AppServicesTests
     public async Task StartLeavesThePassClosedQueuesAppStartAndFindsTheRunningGame()
     {
         TestSetup.ClearData();
-        var root = Path.Combine(TestSetup.TempDir(), GameLocator.FolderName);
-        Directory.CreateDirectory(Path.Combine(root, "system"));
-        File.WriteAllText(Path.Combine(root, GameLocator.LauncherExe), "");
+        var root = LocatorAndManifestTests.MakeGameRoot(TestSetup.TempDir());
         var l2 = Path.Combine(root, "system", "l2");
         File.Copy("/bin/sleep", l2);
         using var game = Process.Start(l2, "60");

@@ -8,7 +8,7 @@ namespace ClanPatch.Tests;
 
 public class LocatorAndManifestTests
 {
-    private static string MakeGameRoot(string parent)
+    internal static string MakeGameRoot(string parent)
     {
         var root = Path.Combine(parent, GameLocator.FolderName);
         Directory.CreateDirectory(Path.Combine(root, "system"));

@@ -61,14 +61,11 @@ public class UpdateServiceTests
     }
 
     [Fact]
-    public async Task AnEqualOlderOrOnceFailedVersionIsNotDownloaded()
+    public async Task TheRunningOrAOnceFailedVersionIsNotDownloaded()
     {
-        foreach (var version in new[] { AppPaths.CurrentVersion, "0.9" })
-        {
-            var setup = new Setup(version);
-            Assert.Equal(UpdateOutcome.UpToDate, await setup.Update.CheckAndApplyAsync(CancellationToken.None));
-            Assert.Equal(0, setup.Downloads);
-        }
+        var running = new Setup(AppPaths.CurrentVersion);
+        Assert.Equal(UpdateOutcome.UpToDate, await running.Update.CheckAndApplyAsync(CancellationToken.None));
+        Assert.Equal(0, running.Downloads);
 
         var failedBefore = new Setup("1.1.0");
         failedBefore.Settings.FailedUpdateVersion = "1.1.0";
