@@ -4,6 +4,8 @@
  * allowed, or restores them when it is off and a backup exists. Nothing is touched while the game
  * runs.
  */
+using ClanPatch.Shared;
+
 namespace ClanPatch.Launcher.Services;
 
 /// <summary>
@@ -25,7 +27,7 @@ public sealed class OptimizeController(AppSettings settings, GraphicsOptimizer o
         if (settings.OptimizeGraphics == on) return;
         settings.OptimizeGraphics = on;
         settings.SaveAsync();
-        events.Add(on ? "optimize_on" : "optimize_off", null);
+        events.Add(on ? EventTypes.OptimizeOn : EventTypes.OptimizeOff, null);
         Changed?.Invoke();
         await ReconcileAsync().ConfigureAwait(false);
     }

@@ -47,12 +47,12 @@ public sealed class UpdateService
             // A match means the running launcher is the version handed to the updater; any other
             // version means the install did not take.
             if (pend.Version == AppPaths.CurrentVersion)
-                _events.Add("update_applied", new() { ["version"] = pend.Version });
+                _events.Add(EventTypes.UpdateApplied, new() { ["version"] = pend.Version });
             else
             {
                 _settings.FailedUpdateVersion = pend.Version;
                 _settings.SaveAsync();
-                _events.Add("update_failed", new() { ["version"] = pend.Version, ["stage"] = "install" });
+                _events.Add(EventTypes.UpdateFailed, new() { ["version"] = pend.Version, ["stage"] = "install" });
             }
         }
         catch (Exception ex) { AppLog.Write("update.pending", ex); }
@@ -109,7 +109,7 @@ public sealed class UpdateService
         catch (Exception ex)
         {
             AppLog.Write("update", ex);
-            _events.Add("update_failed", new()
+            _events.Add(EventTypes.UpdateFailed, new()
             {
                 ["version"] = failedVersion ?? "", ["stage"] = "download", ["type"] = ex.GetType().Name,
             });
