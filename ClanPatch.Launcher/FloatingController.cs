@@ -5,7 +5,6 @@
  * reuse. Button events drive the rest: a click toggles the panel, a move repositions it, and the
  * end of a drag saves the position to settings.
  */
-using ClanPatch.Launcher.Services;
 using System.Windows;
 
 namespace ClanPatch.Launcher.Services;
@@ -14,14 +13,14 @@ namespace ClanPatch.Launcher.Services;
 /// Owns the always-on-top overlay. Visible only while the game runs and
 /// access is granted.
 /// </summary>
-public sealed class FloatingController(AppServices s)
+public sealed class FloatingController(AppServices services)
 {
     private FloatingButtonWindow? _button;
     private FloatingPanelWindow? _panel;
 
     public void Update()
     {
-        bool show = s.Watcher.Running && s.Pass.HasAccess;   // overlay exists only while the game runs
+        bool show = services.Watcher.Running && services.Pass.HasAccess;   // overlay exists only while the game runs
         if (show)
         {
             EnsureButton();
@@ -44,20 +43,20 @@ public sealed class FloatingController(AppServices s)
         _button.Moved += PlacePanel;
         _button.DragFinished += () =>
         {
-            s.Settings.FloatX = _button.Left; s.Settings.FloatY = _button.Top; s.Settings.SaveAsync();
+            services.Settings.FloatX = _button.Left; services.Settings.FloatY = _button.Top; services.Settings.SaveAsync();
         };
     }
 
     private (double X, double Y) SavedOrDefault()
     {
-        var vs = System.Windows.SystemParameters.VirtualScreenLeft;
-        var vt = System.Windows.SystemParameters.VirtualScreenTop;
-        var vw = System.Windows.SystemParameters.VirtualScreenWidth;
-        var vh = System.Windows.SystemParameters.VirtualScreenHeight;
+        var vs = SystemParameters.VirtualScreenLeft;
+        var vt = SystemParameters.VirtualScreenTop;
+        var vw = SystemParameters.VirtualScreenWidth;
+        var vh = SystemParameters.VirtualScreenHeight;
         // A saved position is used only if it lies inside the virtual screen with 40 units to
         // spare on the right and bottom, so a monitor removed since saving cannot leave the button
         // off-screen; otherwise the button goes near the bottom-right of the work area.
-        if (s.Settings.FloatX is { } sx && s.Settings.FloatY is { } sy && sx >= vs && sy >= vt && sx <= vs + vw - 40 && sy <= vt + vh - 40)
+        if (services.Settings.FloatX is { } sx && services.Settings.FloatY is { } sy && sx >= vs && sy >= vt && sx <= vs + vw - 40 && sy <= vt + vh - 40)
             return (sx, sy);
         var wa = SystemParameters.WorkArea;
         return (wa.Right - 70, wa.Bottom - 160);
@@ -71,7 +70,7 @@ public sealed class FloatingController(AppServices s)
             return;
         }
 
-        _panel ??= new FloatingPanelWindow(s.Optimize, s.ReportError);
+        _panel ??= new FloatingPanelWindow(services.Optimize, services.ReportError);
         _panel.Sync();
         PlacePanel();
         _panel.ShowAnimated();
